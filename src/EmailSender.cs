@@ -1,6 +1,7 @@
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
+using System.Configuration;
 
 namespace RpiGateway
 {
@@ -31,7 +32,7 @@ namespace RpiGateway
             using (SmtpClient smtp = new SmtpClient()) //inicializa o smtpclient, que vai realizar a conexão e o envio do e-mail                                                                                                                                        
             {
                 // Port 587 with StartTls upgrades a plain connection to TLS before authenticating.
-                smtp.Connect("smtp.gmail.com", 587, SecureSocketOptions.StartTls); //Realiza a conexão com o servidor smtp escolhido, em qual porta e qual o tipo de encriptação
+                smtp.Connect(ConfigurationManager.AppSettings["smtpServer"], 587, SecureSocketOptions.StartTls); //Realiza a conexão com o servidor smtp escolhido, em qual porta e qual o tipo de encriptação
                 smtp.Authenticate("station.gateway@mailbox.example", "YOUR_SMTP_PASSWORD"); //realiza a autenticação junto ao smtp server
                 smtp.Send(email); //Envia o e-mail
                 // Passing true sends QUIT so the server ends the session cleanly before the client

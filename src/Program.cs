@@ -1,8 +1,6 @@
 using Npgsql;
 
 using NModbus;
-using NModbus.Device;
-using NModbus.Data;
 
 using System.Net.Sockets;
 using System.Configuration;
@@ -17,7 +15,13 @@ namespace RpiGateway
     {
         public static async Task Main(string[] args)
         {
-            await new HostBuilder().ConfigureAppConfiguration((hostContext, configBuilder) =>
+            await CreateHostBuilder(args).RunConsoleAsync();
+        }
+
+        //Configuração do host, usada também pelos testes
+        public static IHostBuilder CreateHostBuilder(string[] args)
+        {
+            return new HostBuilder().ConfigureAppConfiguration((hostContext, configBuilder) =>
             {
                 configBuilder.SetBasePath(Directory.GetCurrentDirectory());
                 configBuilder.AddJsonFile("appsettings.json", optional: true);
@@ -38,8 +42,7 @@ namespace RpiGateway
                 // Transient registration gives each resolving service its own ModbusClient and its
                 // own TCP connection.
                 services.AddTransient<ModbusClient>();
-            })
-            .RunConsoleAsync();
+            });
         }
     }
 }
