@@ -86,8 +86,9 @@ namespace RpiGateway.Tests
                 GatewayFixture.Run("bash", "stubs/start.sh");
             }
             int rows = GatewayFixture.Query("SELECT 1 FROM station").Count;
+            int back = GatewayFixture.Log().Length;
             _gw.Invoke("DoWork", new object[] { null });
-            Assert.Contains("Reconexão feita com sucesso", GatewayFixture.Log());
+            Assert.Contains("Reconexão feita com sucesso", GatewayFixture.Log().Substring(back));
             _gw.Invoke("DoWork", new object[] { null });
             Assert.Equal(rows + 1, GatewayFixture.Query("SELECT 1 FROM station").Count);
         }
