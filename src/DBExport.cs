@@ -34,10 +34,12 @@ namespace RpiGateway
 
         public void ExportData() //Função que exporta os dados do banco de dados para o arquivo
         {
-            System.IO.StreamWriter file_to_export;
+            System.IO.StreamWriter file_to_export = null;
             DirectoryInfo folder = null;
             FileInfo file;
             FileStream stream = null;
+            try
+            {//o bloco try abaixo cria o arquivo e faz o dump do banco de dados
             file = new FileInfo(filepath);//inicializa o objeto file relacionando o arquivo de acordo com o endereço preenchido em export file
             folder = new DirectoryInfo(file.DirectoryName); //Inicializa o objeto pasta identificando a pasta onde serão salvos os arquivos de dump
 
@@ -58,8 +60,6 @@ namespace RpiGateway
 
             file_to_export = new System.IO.StreamWriter(stream); //inicializa o objeto que será responsável por escrever as linhas no arquivo
 
-            try
-            {//o bloco try abaixo faz o dump do banco de dados
                 // Rows are written newest first because of the DESC ordering.
                 string strsql = "SELECT timestampframe, pluviometer, riverlevel FROM station ORDER BY timestampframe DESC"; //selecionar o que será buscado no banco de dados
                 NpgsqlCommand postgrecommand = postgreconn.CreateCommand();//inicializa o objeto que será o comando que será enviado para o banco de dados
@@ -76,16 +76,16 @@ namespace RpiGateway
             }
             catch
             {
-                // Any failure ends the export quietly, and the finally block still runs, so a
+                // Any failure reaches the caller, and the finally block still runs, so a
                 // failed export can leave a partly written file.
-                return;
+                throw;
             }
             finally
             {
                 // After this the connection stays closed, so calling ExportData again on the same
                 // instance will not reach the database.
                 postgreconn.Close(); //fecha a conexão aberta com o banco de dados anteriormente no construtor
-                file_to_export.Close(); //fecha o arquivo por segurança
+                file_to_export?.Close(); //fecha o arquivo por segurança
             }
 
         }

@@ -33,7 +33,7 @@ namespace RpiGateway
             {
                 // Port 587 with StartTls upgrades a plain connection to TLS before authenticating.
                 smtp.Connect(ConfigurationManager.AppSettings["smtpServer"], 587, SecureSocketOptions.StartTls); //Realiza a conexão com o servidor smtp escolhido, em qual porta e qual o tipo de encriptação
-                smtp.Authenticate("station.gateway@mailbox.example", "YOUR_SMTP_PASSWORD"); //realiza a autenticação junto ao smtp server
+                smtp.Authenticate(ConfigurationManager.AppSettings["smtpUser"], ConfigurationManager.AppSettings["smtpPass"]); //realiza a autenticação junto ao smtp server
                 smtp.Send(email); //Envia o e-mail
                 // Passing true sends QUIT so the server ends the session cleanly before the client
                 // is disposed.

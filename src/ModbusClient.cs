@@ -23,6 +23,7 @@ namespace RpiGateway
             _modbusFactory = new ModbusFactory();
             var loggerFactory = LoggerFactory.Create(options =>
             {
+                options.AddConsole();
             });
             
             _logger = loggerFactory.CreateLogger<ModbusClient>();

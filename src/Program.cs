@@ -27,7 +27,7 @@ namespace RpiGateway
                 configBuilder.AddJsonFile("appsettings.json", optional: true);
                 // Sources added later override earlier ones, so environment variables win over
                 // both JSON files.
-                configBuilder.AddJsonFile($"appsetings.{hostContext.HostingEnvironment.EnvironmentName}.json", optional: true);
+                configBuilder.AddJsonFile($"appsettings.{hostContext.HostingEnvironment.EnvironmentName}.json", optional: true);
                 configBuilder.AddEnvironmentVariables();
             })
             .ConfigureLogging((hostContext, configLogging) =>

@@ -197,7 +197,7 @@ namespace RpiGateway
                     case "setoffset":
                         string registeroffset = (string)json.SelectToken("offset");
                         float curroffset =GetOffset();
-                        int statusoffset=SetOffset(Convert.ToSingle(registeroffset));
+                        int statusoffset=registeroffset != null ? SetOffset(Convert.ToSingle(registeroffset)) : 0;
                         if(statusoffset == 1){
                             mqttclient.Publish(gwTopic + "/cmdStatus",Encoding.UTF8.GetBytes("Offset alterado com sucesso de " + curroffset.ToString() + " para " + registeroffset),1,true);
                         }
@@ -320,7 +320,7 @@ namespace RpiGateway
 
         public int ClearRetransmitTable(){
             String sql = "Server=" + ConfigurationManager.AppSettings["dbip"]+";port=5432;Database=" + ConfigurationManager.AppSettings["dbName"] + "; User ID=" + ConfigurationManager.AppSettings["dbUser"] + ";Password=" + ConfigurationManager.AppSettings["dbPass"]; 
-            NpgsqlConnection connection = new NpgsqlConnection(sql);
+            using NpgsqlConnection connection = new NpgsqlConnection(sql);
             connection.Open();
             NpgsqlCommand cmd2 = connection.CreateCommand();
             int status;
@@ -443,7 +443,7 @@ namespace RpiGateway
             string codFlu=ConfigurationManager.AppSettings["stationcodFlu"];
             string codPlu=ConfigurationManager.AppSettings["stationcodPlu"];
 
-             NpgsqlConnection connection = new NpgsqlConnection(sql);
+             using NpgsqlConnection connection = new NpgsqlConnection(sql);
              connection.Open();
              NpgsqlCommand cmd2 = connection.CreateCommand();
 
@@ -592,7 +592,6 @@ namespace RpiGateway
             WriteLog("Entrou na função ClearOldRetransData",false);
             String sql = "Server=" + ConfigurationManager.AppSettings["dbip"]+";port=5432;Database=" + ConfigurationManager.AppSettings["dbName"] + "; User ID=" + ConfigurationManager.AppSettings["dbUser"] + ";Password=" + ConfigurationManager.AppSettings["dbPass"]; 
             NpgsqlConnection connection = new NpgsqlConnection(sql);
-            connection.Open();
             NpgsqlCommand cmd2 = connection.CreateCommand();
 
             DateTime cutoff = DateTime.Now.Date.AddDays(-7); //calculation of 7 days from the actual date, alterado para .Date agora ele apaga tudo antes de 7 dias
@@ -600,6 +599,7 @@ namespace RpiGateway
             //delete sql command
             try
             {
+                connection.Open();
                 string sCommand = "DELETE FROM retrans WHERE timestampframe < @cutoff";
                 cmd2.Parameters.AddWithValue("cutoff",cutoff);
                 cmd2.CommandText = sCommand;
@@ -824,18 +824,18 @@ namespace RpiGateway
                             ANAServiceProd.medicaoTO medTO = new ANAServiceProd.medicaoTO();
                             medTO.dataMedicao = datestring;
                             //Verifica as habilitações conforme MQTT
-                            if(enablelevel){
+                            if(enablelevel && values.riverlevel != -1.0){
                                 double res = Convert.ToSingle(values.riverlevel.ToString("0.00")) * 100;
                                 medTO.nivel = Convert.ToInt32(res);
                                 medTO.nivelSpecified = true;
                             }
                             //Dados sem conversão para double
-                            if(enablepluv){
+                            if(enablepluv && values.pluv != -1.0){
                                 double pl = Convert.ToSingle(values.pluv.ToString("0.0"));
                                 medTO.chuva = pl;
                                 medTO.chuvaSpecified = true;
                             } //Somente enviar se a opção estiver habilitada
-                            if(enableflow && enablelevel)
+                            if(enableflow && enablelevel && values.flow != -1.0)
                             {
                                 double flow = Convert.ToSingle( values.flow.ToString("0.00"));
                                 medTO.vazao = flow;
@@ -896,7 +896,7 @@ namespace RpiGateway
         public void UpdateRetrans(ANAServiceProd.estacaoTO stt)
         {
             string sql = "Server=" + ConfigurationManager.AppSettings["dbip"]+";port=5432;Database=" + ConfigurationManager.AppSettings["dbName"] + "; User ID=" + ConfigurationManager.AppSettings["dbUser"] + ";Password=" + ConfigurationManager.AppSettings["dbPass"]; 
-            NpgsqlConnection connection = new NpgsqlConnection(sql);
+            using NpgsqlConnection connection = new NpgsqlConnection(sql);
             connection.Open();
 
             WriteLog("Chamada a função Update Retrans",false);
@@ -958,7 +958,9 @@ namespace RpiGateway
             _timer?.Change(Timeout.Infinite, 0);
             _timer2?.Change(Timeout.Infinite, 0);
             _timer3?.Change(Timeout.Infinite, 0);
+            _timer4?.Change(Timeout.Infinite, 0);
             _timermqtt?.Change(Timeout.Infinite, 0);
+            _cts?.Cancel();
 
             return Task.CompletedTask;
         }
@@ -1010,12 +1012,12 @@ namespace RpiGateway
         {
             string sql = "Server=" + ConfigurationManager.AppSettings["dbip"]+";port=5432;Database=" + ConfigurationManager.AppSettings["dbName"] + "; User ID=" + ConfigurationManager.AppSettings["dbUser"] + ";Password=" + ConfigurationManager.AppSettings["dbPass"]; 
             NpgsqlConnection connection = new NpgsqlConnection(sql);
-            connection.Open();
 
             NpgsqlCommand cmd2 = connection.CreateCommand();
 
             try
             {
+                connection.Open();
                 string sCommand = "INSERT INTO retrans (timestampframe, riverlevel, pluviometer, flow) VALUES (@TS,@RL,@PL,@FL)";
                 cmd2.CommandText = sCommand;
                 cmd2.Parameters.AddWithValue("@TS", val.dt);
@@ -1089,7 +1091,7 @@ namespace RpiGateway
                                 WriteLog("Mensagem: " + ret.mensagem[0],false);
                                 WriteLog("Quantidade de medições inseridas: " + ret.quantidadeMedicaoInserida.ToString(),false);
                                 //Adicionado devido a modificação do pacote para adicionar mais de um elemento
-                                int count_qt= Convert.ToInt16(enableflow) + Convert.ToInt16(enablelevel) + Convert.ToInt16(enablepluv);
+                                int count_qt= Convert.ToInt16(enableflow && enablelevel) + Convert.ToInt16(enablelevel) + Convert.ToInt16(enablepluv);
                                 if(ret.quantidadeMedicaoInserida == count_qt)
                                 {
                                     WriteLog("Medida inserida com sucesso",false);
@@ -1175,6 +1177,7 @@ namespace RpiGateway
             _timer?.Dispose();
             _timer2?.Dispose();
             _timer3?.Dispose();
+            _timer4?.Dispose();
             _timermqtt?.Dispose();
         }
 

@@ -126,15 +126,19 @@ namespace RpiGateway.Tests
             Assert.Null(AnaReceived().Last["estacao"][0]["medicao"][0]["chuva"]);
             Assert.Equal(retrans, RetransCount());
 
-            string password = ConfigurationManager.AppSettings["stationPass"];
+            string password = ConfigurationManager.AppSettings["stationPass"], dbPassword = ConfigurationManager.AppSettings["dbPass"];
             GatewayFixture.SetSetting("stationPass", "senha-errada");
             try
             {
+                _gw.Invoke("SendANAData");
+                // refused with the database down too: logged, not thrown out of the timer
+                GatewayFixture.SetSetting("dbPass", "senha-errada");
                 _gw.Invoke("SendANAData");
             }
             finally
             {
                 GatewayFixture.SetSetting("stationPass", password);
+                GatewayFixture.SetSetting("dbPass", dbPassword);
             }
             Assert.Equal(retrans + 1, RetransCount());
         }
@@ -165,6 +169,19 @@ namespace RpiGateway.Tests
             var left = GatewayFixture.Query("SELECT timestampframe FROM retrans");
             Assert.Single(left);
             Assert.True((DateTime)left[0][0] > DateTime.Now.AddDays(-7));
+
+            string password = ConfigurationManager.AppSettings["dbPass"];
+            int mark = GatewayFixture.Log().Length;
+            GatewayFixture.SetSetting("dbPass", "senha-errada");
+            try
+            {
+                _gw.Service.ClearOldRetransData(null);
+            }
+            finally
+            {
+                GatewayFixture.SetSetting("dbPass", password);
+            }
+            Assert.Contains("Erro ao executar o Delete de ClearOldRetransData", GatewayFixture.Log().Substring(mark));
         }
 
         [Fact]
@@ -214,6 +231,11 @@ namespace RpiGateway.Tests
             using var content = new MemoryStream();
             attachment.Content.DecodeTo(content);
             Assert.Equal(csv, System.Text.Encoding.UTF8.GetString(content.ToArray()).Replace("\r\n", "\n"));
+
+            // the second export of one instance has its connection closed: the failed query is not taken for success
+            var export = new DBExport(ConfigurationManager.AppSettings["dbPath"], ConfigurationManager.AppSettings["dbFileName"]);
+            export.ExportData();
+            Assert.Throws<InvalidOperationException>(() => export.ExportData());
         }
 
         [Fact]
@@ -232,6 +254,8 @@ namespace RpiGateway.Tests
                 Assert.Equal(0.5f, _gw.Service.GetOffset());
                 _gw.SetRegisters(1f, 0f);
                 Assert.Equal(1.5f, (float)JObject.Parse(_gw.Command("{\"cmdname\":\"sendlastdata\"}"))["Nivel"]);
+                Assert.Equal("Erro ao alterar o offset", _gw.Command("{\"cmdname\":\"setoffset\"}"));
+                Assert.Equal(0.5f, _gw.Service.GetOffset());
             }
             finally
             {
