@@ -79,7 +79,7 @@ namespace RpiGateway
 
             //Estabelecendo a conexão
             try {
-                mqttclient.Connect(gwTopic,ConfigurationManager.AppSettings["brokerUserName"],ConfigurationManager.AppSettings["brokerPass"],true,1,true,gwTopic + "/connectionstatus","gw Disconnected",false,Convert.ToUInt16(120));
+                mqttclient.Connect(gwTopic,ConfigurationManager.AppSettings["brokerUserName"],ConfigurationManager.AppSettings["brokerPass"],true,1,true,gwTopic + "/connectionstatus","gw Disconnected",false,120);
                 mqttclient.Subscribe(new string[] {gwTopic + "/listencmd"}, new byte[] { MqttMsgBase.QOS_LEVEL_AT_LEAST_ONCE }); //Subscribe to topics
                 mqttclient.Publish(gwTopic + "/connectionstatus",Encoding.UTF8.GetBytes("gw Connected"),1,true);
                 WriteLog("Conexão com o broker feita com sucesso",true);
@@ -95,7 +95,7 @@ namespace RpiGateway
                 if(!mqttclient.IsConnected)
                 {
                     try {
-                        mqttclient.Connect(gwTopic,ConfigurationManager.AppSettings["brokerUserName"],ConfigurationManager.AppSettings["brokerPass"],true,1,true,gwTopic + "/connectionstatus","gw Disconnected",false,Convert.ToUInt16(120));
+                        mqttclient.Connect(gwTopic,ConfigurationManager.AppSettings["brokerUserName"],ConfigurationManager.AppSettings["brokerPass"],true,1,true,gwTopic + "/connectionstatus","gw Disconnected",false,120);
                         mqttclient.Subscribe(new string[] {gwTopic + "/listencmd"}, new byte[] { MqttMsgBase.QOS_LEVEL_AT_LEAST_ONCE }); //Subscribe to topics
                         mqttclient.Publish(gwTopic + "/connectionstatus",Encoding.UTF8.GetBytes("gw Connected"),1,true);
                         WriteLog("Reconexão com o broker feita com sucesso",true);
@@ -131,7 +131,7 @@ namespace RpiGateway
                             DBExport data_exp = new DBExport(ConfigurationManager.AppSettings["dbPath"],ConfigurationManager.AppSettings["dbFileName"]);
                             data_exp.ExportData();
                             //Send data via email
-                            EmailSender emailsd = new EmailSender(recepient.ToString());
+                            EmailSender emailsd = new EmailSender(recepient);
                             emailsd.SendEmail(ConfigurationManager.AppSettings["dbPath"] + ConfigurationManager.AppSettings["dbFileName"]);
 
                             //Publish the result
@@ -634,7 +634,7 @@ namespace RpiGateway
             NpgsqlCommand cmd2 = connection.CreateCommand();
             string sCommand = "SELECT * from parameters";
             cmd2.CommandText = sCommand;
-            NpgsqlDataReader SQLdr = (NpgsqlDataReader)cmd2.ExecuteReader();
+            NpgsqlDataReader SQLdr = cmd2.ExecuteReader();
             SQLdr.Read();
             float gettedoffset = Convert.ToSingle(SQLdr["offsetval"]);
             SQLdr.Close();
