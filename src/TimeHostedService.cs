@@ -29,7 +29,7 @@ namespace RpiGateway
         private readonly IServiceProvider _serviceProvider;
         private CancellationTokenSource _cts;
         private Task _watchdogTask;
-        String slaveadddress = ConfigurationManager.AppSettings["modbusip"];
+        String slaveaddress = ConfigurationManager.AppSettings["modbusip"];
         String gwTopic = ConfigurationManager.AppSettings["stationName"];
         float offset=0;
         int IOMode = Convert.ToInt16(ConfigurationManager.AppSettings["IOMode"]);
@@ -118,8 +118,8 @@ namespace RpiGateway
                 JObject json=JObject.Parse(getStr);
 
                 //first verify if a email command has come
-                string email_command=(string)json.SelectToken("cmdname");
-                switch(email_command)
+                string command_name=(string)json.SelectToken("cmdname");
+                switch(command_name)
                 {
                     case "email":
                         string recepient=(string)json.SelectToken("email");
@@ -559,7 +559,7 @@ namespace RpiGateway
                 secs2 = 3540 - curmin;   
             }
 
-            mb.CreateMaster(IPAddress.Parse(slaveadddress),502);
+            mb.CreateMaster(IPAddress.Parse(slaveaddress),502);
             _=Task.Run (() => {
                 InitializeMqtt();
             });
@@ -1167,7 +1167,7 @@ namespace RpiGateway
                 //Forçar a reconexão do modbus aqui.
                 if (!mb.GetClientStatus()){
                     WriteLog("Tentando Reconexão modbus...",true);
-                    mb.Reconnect(IPAddress.Parse(slaveadddress),502);
+                    mb.Reconnect(IPAddress.Parse(slaveaddress),502);
                 }
             }
         }
