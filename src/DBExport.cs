@@ -74,14 +74,10 @@ namespace RpiGateway
                 }
                 file_to_export.Close(); //quando acabar o read fecha o arquivo
             }
-            catch
-            {
-                // Any failure reaches the caller, and the finally block still runs, so a
-                // failed export can leave a partly written file.
-                throw;
-            }
             finally
             {
+                // Any failure reaches the caller after this block runs, so a failed export can
+                // leave a partly written file.
                 // After this the connection stays closed, so calling ExportData again on the same
                 // instance will not reach the database.
                 postgreconn.Close(); //fecha a conexão aberta com o banco de dados anteriormente no construtor
